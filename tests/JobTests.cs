@@ -5,8 +5,8 @@ using Xunit;
 // Runs the built programs under mono as child processes, each test in its own temporary folder.
 public class JobTests : IDisposable {
     static readonly string Repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
-    static readonly string Guard = Path.Combine(Repo, "001_part/bin/Debug/net48/SetupGuard.exe");
-    static readonly string Launcher = Path.Combine(Repo, "002_part/bin/Debug/net48/brand-launcher.exe");
+    static readonly string Guard = Path.Combine(Repo, "SetupGuard/bin/Debug/net48/SetupGuard.exe");
+    static readonly string Launcher = Path.Combine(Repo, "brand-launcher/bin/Debug/net48/brand-launcher.exe");
     static readonly string App = Path.Combine(Repo, "stubs/bin/Debug/net48/烤鱼电商工具.exe");
     readonly string dir = Directory.CreateTempSubdirectory("jobs").FullName;
 
