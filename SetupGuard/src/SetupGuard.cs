@@ -62,13 +62,13 @@ class SetupGuard {
     // top-level executable is queued only if its hash equals the launcher's.
     foreach(Dictionary<string,object> f in (System.Collections.IEnumerable)m["files"]){string p=Safe(root,(string)f["path"]);if(File.Exists(p)&&Hash(p)==(string)f["sha256"])deletes.Add(p);} string cmd=Safe(root,"lanvevia AI 电商工具.exe"),launcher=Safe(root,"resources/app/code/desktop/brand-launcher.exe");
     // Nothing is deleted until every check and hash above has passed.
-    if(File.Exists(cmd)&&File.Exists(launcher)&&Hash(cmd)==Hash(launcher))deletes.Add(cmd); foreach(string f in deletes)File.Delete(f); File.Delete(Safe(root,"文件校验.json"));File.Delete(Safe(root,"zendeza-install-mode.txt")); Empty(root);
+    if(File.Exists(cmd)&&File.Exists(launcher)&&Hash(cmd)==Hash(launcher))deletes.Add(cmd); foreach(string f in deletes)File.Delete(f); File.Delete(Safe(root,"文件校验.json"));File.Delete(Safe(root,"zendeza-install-mode.txt")); RemoveEmptyFolders(root);
   }
   /// <summary>
   /// Depth-first, so a folder emptied by pruning its children is removed too; root itself is never
   /// deleted.
   /// </summary>
-  static void Empty(string root){foreach(string d in Directory.GetDirectories(root)){CheckLinks(d);Empty(d);if(!Directory.EnumerateFileSystemEntries(d).Any())Directory.Delete(d);}}
+  static void RemoveEmptyFolders(string root){foreach(string d in Directory.GetDirectories(root)){CheckLinks(d);RemoveEmptyFolders(d);if(!Directory.EnumerateFileSystemEntries(d).Any())Directory.Delete(d);}}
   /// <summary>
   /// Silently returns if the old directory is missing, lacks build.json, equals root, or names an
   /// unlisted app. A shortcut is deleted only when its target sits directly in the old directory
