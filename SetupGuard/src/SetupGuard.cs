@@ -11,7 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Security;
 using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
@@ -74,12 +73,12 @@ class SetupGuard {
   /// unlisted app. A shortcut is deleted only when its target sits directly in the old directory
   /// and has a listed executable name.
   /// </summary>
-  static void MigrateShortcuts(string root){using(var key=Registry.CurrentUser.OpenSubKey("Software\\Zendeza")){string old=key==null?null:key.GetValue("InstallDir")as string;if(string.IsNullOrEmpty(old)||!File.Exists(Path.Combine(old,"resources/app/build.json")))return;old=Root(old);if(old.Equals(root,StringComparison.OrdinalIgnoreCase))return;Dictionary<string,object> b=Json(Path.Combine(old,"resources/app/build.json"));if(!new[]{"烤鱼电商工具","海妖电商工具","海曜电商工具","lanvevia AI 电商工具"}.Contains((string)b["app"]))return;dynamic shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));try{foreach(string name in new[]{"烤鱼电商工具.lnk","海妖电商工具.lnk","海曜电商工具.lnk"}){string link=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),name);if(File.Exists(link)){dynamic item=shell.CreateShortcut(link);try{string target=(string)item.TargetPath;if(!string.IsNullOrEmpty(target)&&Path.GetDirectoryName(Path.GetFullPath(target)).Equals(old,StringComparison.OrdinalIgnoreCase)&&new[]{"烤鱼电商工具.exe","海妖电商工具.exe","海曜电商工具.exe"}.Contains(Path.GetFileName(target)))File.Delete(link);}finally{System.Runtime.InteropServices.Marshal.FinalReleaseComObject(item);}}}}finally{System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);}}}
+  static void MigrateShortcuts(string root){using(var key=Registry.CurrentUser.OpenSubKey("Software\\Zendeza")){string old=key==null?null:key.GetValue("InstallDir")as string;if(string.IsNullOrEmpty(old)||!File.Exists(Path.Combine(old,"resources/app/build.json")))return;old=Root(old);if(old.Equals(root,StringComparison.OrdinalIgnoreCase))return;Dictionary<string,object> b=Json(Path.Combine(old,"resources/app/build.json"));if(!new[]{"烤鱼电商工具","海妖电商工具","海曜电商工具","lanvevia AI 电商工具"}.Contains((string)b["app"]))return;dynamic shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));try{foreach(string name in new[]{"烤鱼电商工具.lnk","海妖电商工具.lnk","海曜电商工具.lnk"}){string link=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),name);if(File.Exists(link)){dynamic item=shell.CreateShortcut(link);try{string target=item.TargetPath;if(!string.IsNullOrEmpty(target)&&Path.GetDirectoryName(Path.GetFullPath(target)).Equals(old,StringComparison.OrdinalIgnoreCase)&&new[]{"烤鱼电商工具.exe","海妖电商工具.exe","海曜电商工具.exe"}.Contains(Path.GetFileName(target)))File.Delete(link);}finally{System.Runtime.InteropServices.Marshal.FinalReleaseComObject(item);}}}}finally{System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);}}}
   static int Main(string[] args){
     try{ if(args.Length<2)throw new Exception("参数缺失"); string root=Root(args[1]);
       // Exit codes: 10 running, 12 mode marker already present, 13 folder not empty, 14 under
       // 2,200,000,000 bytes free.
-      if(args[0]=="preflight"){bool isolated=args.Length>2&&args[2]=="test";if(Running(root,isolated))return 10;if(File.Exists(Safe(root,"zendeza-install-mode.txt")))return 12;if(Directory.Exists(root)&&Directory.EnumerateFileSystemEntries(root).Any())return 13;DriveInfo di=new DriveInfo(Path.GetPathRoot(root));if(di.AvailableFreeSpace<2200000000L)return 14;return 0;}
+      if(args[0]=="preflight"){bool isolated=args.Length>2&&args[2]=="test";if(Running(root,isolated))return 10;if(File.Exists(Safe(root,"zendeza-install-mode.txt")))return 12;if(Directory.Exists(root)&&Directory.EnumerateFileSystemEntries(root).Any())return 13;if(new DriveInfo(Path.GetPathRoot(root)).AvailableFreeSpace<2200000000L)return 14;return 0;}
       // The stage must be a not-yet-existing sibling named root + ".zendeza-install-"; its marker
       // records root for commit.
       if(args[0]=="stage"){string stage=Root(args[2]);if(!stage.StartsWith(root+".zendeza-install-",StringComparison.OrdinalIgnoreCase)||Directory.Exists(stage))throw new Exception("临时安装目录已存在");Directory.CreateDirectory(stage);File.WriteAllText(Path.Combine(stage,".zendeza-stage"),root);return 0;}

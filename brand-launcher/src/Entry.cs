@@ -15,8 +15,7 @@ internal class Entry {
             // Paths come from the launcher's own location, not the current directory.
             string baseDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string target = Path.Combine(baseDirectory, "烤鱼电商工具.exe");
-            bool signedReleaseExists = File.Exists(Path.Combine(baseDirectory, "resources", "app", "build.json"));
-            if (!signedReleaseExists) {
+            if (!File.Exists(Path.Combine(baseDirectory, "resources", "app", "build.json"))) {
                 throw new Exception("请将入口保留在海耀软件安装文件夹内。");
             }
             ProcessStartInfo startInfo = new ProcessStartInfo(target);
